@@ -36,7 +36,7 @@ public sealed class ClipboardBridge
         CancellationToken cancellationToken = default)
     {
         var problem = ClipboardText.Check(text);
-        if (problem != ClipboardTextProblem.Ok)
+        if (problem != ClipboardTextProblem.None)
         {
             throw new BridgeException(ClipboardText.ErrorCode(problem), "The clipboard text cannot be sent.");
         }
@@ -793,7 +793,7 @@ public sealed class ClipboardBridge
         // The byte count must equal ClipboardText.ByteCount of the text, and remaining_ms must lie
         // between 1 and 300000 (five minutes).
         if (text is null || bytes != ClipboardText.ByteCount(text) || remaining is null
-            || ClipboardText.Check(text) != ClipboardTextProblem.Ok || remaining.Value is < 1 or > 300000)
+            || ClipboardText.Check(text) != ClipboardTextProblem.None || remaining.Value is < 1 or > 300000)
         {
             throw new BridgeException("PHONE_TEXT_INVALID_RESPONSE", "The reply carried no usable clipboard text.");
         }

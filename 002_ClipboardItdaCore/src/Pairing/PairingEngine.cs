@@ -194,11 +194,11 @@ public sealed class PairingEngine
             Token: grant.Token,
             SessionId: attempt.Identity.SessionId,
             RequestId: attempt.Identity.RequestId,
-            SessionGeneration: attempt.Identity.Generation,
+            PairingGeneration: attempt.Identity.Generation,
             BindingId: attempt.BindingId!,
             GrantId: grant.GrantId,
             CredentialGeneration: grant.CredentialGeneration,
-            LastAcceptedMs: _time.GetUtcNow().ToUnixTimeMilliseconds());
+            PairedAtMs: _time.GetUtcNow().ToUnixTimeMilliseconds());
         // The pairing and the "credentials_stored" stage are written together under the lock, and
         // only if the attempt was not cancelled or replaced meanwhile.
         lock (_commit)

@@ -42,6 +42,38 @@ public static class PairingTranscript
             Encoding.ASCII.GetBytes(left), Encoding.ASCII.GetBytes(right));
     }
 
+    /// <summary>
+    /// The binding id both sides compute for one join: SHA-256 over the domain separator and the
+    /// identity, both nonces, the pinned fingerprint and both devices, in lowercase hex. Each
+    /// field is framed by its own helper, so no two field lists hash alike.
+    /// </summary>
+    public static string Binding(
+        string sessionId, string requestId, long generation, string phoneNonce, string clientNonce,
+        string fingerprint, string phoneDeviceId, string phoneName, string clientDeviceId, string clientName)
+    {
+        if (generation is < 1 or > MaxSafeInteger)
+        {
+            throw new PairingProtocolException(
+                "WIFI_PAIRING_INVALID_RESPONSE", "The pairing generation is out of range.", null);
+        }
+
+        var writer = new ArrayBufferWriter<byte>();
+        Append(writer, Encoding.UTF8.GetBytes(DomainSeparator));
+        Append(writer, UuidBytes(sessionId));
+        Append(writer, UuidBytes(requestId));
+        Span<byte> counter = stackalloc byte[8];
+        BinaryPrimitives.WriteInt64BigEndian(counter, generation);
+        Append(writer, counter);
+        Append(writer, HexBytes(phoneNonce));
+        Append(writer, HexBytes(clientNonce));
+        Append(writer, HexBytes(fingerprint));
+        Append(writer, UuidBytes(phoneDeviceId));
+        Append(writer, WireName(phoneName));
+        Append(writer, UuidBytes(clientDeviceId));
+        Append(writer, WireName(clientName));
+        return Convert.ToHexStringLower(SHA256.HashData(writer.WrittenSpan));
+    }
+
     private static byte[] UuidBytes(string value)
     {
         if (!DiscoveryAdvertisement.IsCanonicalUuid(value))

@@ -188,7 +188,7 @@ public sealed class MdnsPhoneDiscovery : IPhoneDiscovery
                 if (candidate.Target is not { } target || candidate.Port is not { } port) continue;
                 if (!_addressesByHost.TryGetValue(target, out var addresses)) continue;
                 var endpoints = addresses
-                    .Select(address => DiscoveryEndpoint.TryCreate(address, port, AddressPolicy.RfcPrivateLan))
+                    .Select(address => DiscoveryEndpoint.TryCreate(address, port, AddressPolicy.PrivateLanOnly))
                     .OfType<DiscoveryEndpoint>()
                     .Distinct()
                     .Order()
