@@ -30,3 +30,28 @@ public class WireRulesTests
         Assert.Throws<WireFormatException>(() => CanonicalJson.ParseObject(text));
     }
 }
+
+public class TransportFramingTests
+{
+    [Theory]
+    [InlineData(0)]
+    [InlineData(ClipboardItda.Core.Transport.TransportFraming.MaxMessageBytes + 1)]
+    public async Task A_length_of_zero_or_past_the_limit_fails_the_read(int length)
+    {
+        var frame = new byte[4 + 2];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(frame, length);
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => ClipboardItda.Core.Transport.TransportFraming.ReadAsync(new MemoryStream(frame), default));
+    }
+
+    [Fact]
+    public async Task A_message_reads_back_as_it_was_written()
+    {
+        var stream = new MemoryStream();
+        await ClipboardItda.Core.Transport.TransportFraming.WriteAsync(stream, new JsonObject { ["kind"] = "device_status", ["version"] = 1 }, default);
+        stream.Position = 0;
+
+        Assert.Equal("{\"kind\":\"device_status\",\"version\":1}", (await ClipboardItda.Core.Transport.TransportFraming.ReadAsync(stream, default)).ToJsonString());
+        Assert.Equal(stream.Length - 4, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(stream.ToArray()));
+    }
+}
