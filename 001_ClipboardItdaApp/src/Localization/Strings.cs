@@ -12,7 +12,7 @@ public sealed class Strings : INotifyPropertyChanged
     readonly Dictionary<AppLanguage, Catalogue> _catalogues = new();
     AppLanguage _resolved = AppLanguage.Korean;
 
-    Strings() => Use(AppLanguage.FollowSystem);
+    Strings() => Use(AppLanguage.System);
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -36,7 +36,7 @@ public sealed class Strings : INotifyPropertyChanged
 
     static AppLanguage Resolve(AppLanguage language)
     {
-        if (language != AppLanguage.FollowSystem) return language;
+        if (language != AppLanguage.System) return language;
         // Any UI language other than Korean or Japanese resolves to English.
         return CultureInfo.CurrentUICulture.TwoLetterISOLanguageName switch
         {

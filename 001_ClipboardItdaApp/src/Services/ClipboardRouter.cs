@@ -99,19 +99,19 @@ public sealed class ClipboardRouter : IAsyncDisposable
         => InTurnAsync(async (transport, token) =>
         {
             // The Bluetooth check may report LAN as the effective transport. Any status other than
-            // Connected is shown as LAN, with the Bluetooth status attached.
+            // Authenticated is shown as LAN, with the Bluetooth state and availability attached.
             if (transport == ClipboardTransport.Bluetooth)
             {
                 BluetoothLinkStatus status = await _bluetooth.CheckAsync(token).ConfigureAwait(false);
-                return new LinkCheck(status == BluetoothLinkStatus.Connected
+                return new LinkCheck(status.Authenticated
                         ? ClipboardTransport.Bluetooth
                         : ClipboardTransport.Lan,
-                    status);
+                    status.Authenticated, status.State, status.Availability);
             }
 
-            // A LAN check passes on both the outcome and the status of the bridge check.
-            BridgeCheck check = await _lan.CheckAsync(token).ConfigureAwait(false);
-            return new LinkCheck(ClipboardTransport.Lan, check.Outcome, check.Status);
+            // A LAN check is the bridge's device check: whether the paired phone answers.
+            bool reachable = await _lan.CheckDeviceAsync(token).ConfigureAwait(false);
+            return new LinkCheck(ClipboardTransport.Lan, reachable);
         }, cancellationToken);
 
     /// <summary>Sends a text item over the selected route.</summary>

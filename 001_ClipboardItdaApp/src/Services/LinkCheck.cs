@@ -13,4 +13,4 @@ public sealed record LinkCheck(
     ClipboardTransport Transport,
     bool Reachable,
     BluetoothLinkState? Bluetooth = null,
-    BleCentralAvailability Availability = BleCentralAvailability.Available);
+    BleCentralAvailability Availability = BleCentralAvailability.Supported);

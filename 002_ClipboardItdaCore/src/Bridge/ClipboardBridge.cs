@@ -6,7 +6,7 @@ using ClipboardItda.Core.Wire;
 
 namespace ClipboardItda.Core.Bridge;
 
-public sealed class ClipboardBridge
+public sealed class ClipboardBridge : ILanClipboardLink
 {
     private readonly ITransport _transport;
     private readonly IPairingStore _store;

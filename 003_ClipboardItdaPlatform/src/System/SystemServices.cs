@@ -10,7 +10,7 @@ public enum ThemePreference { System, Light, Dark }
 public enum AppLanguage { System, Korean, English, Japanese }
 
 /// <summary>How clipboard content travels to the phone.</summary>
-public enum ClipboardTransport { WiFi, Bluetooth }
+public enum ClipboardTransport { Lan, Bluetooth }
 
 /// <summary>The network route between this PC and the phone.</summary>
 public enum NetworkPath { SameNetwork, PhoneHotspot, Bluetooth }
