@@ -57,6 +57,7 @@ public sealed class BluetoothPhoneStandIn : IBluetoothCentral
         private readonly string _connectionId = Guid.NewGuid().ToString("D");
         private readonly string _serverNonce = BluetoothHandshake.RandomNonce();
         private BluetoothSecureCodec? _codec;
+        private JsonObject? _begun;
         private long _incomingSequence = 1;
         private long _outgoingSequence = 1;
         private bool _closed;
@@ -203,8 +204,6 @@ public sealed class BluetoothPhoneStandIn : IBluetoothCentral
                     break;
             }
         }
-
-        private JsonObject? _begun;
 
         private void Pull(string requestId)
         {

@@ -35,12 +35,18 @@ public sealed class PhoneStandIn : IAsyncDisposable
     public PhoneStandIn(string deviceName = "Galaxy Stand-in")
     {
         DeviceName = deviceName;
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var request = new CertificateRequest("CN=" + deviceName, key, HashAlgorithmName.SHA256);
-        using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-        _certificate = X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
+        _certificate = SelfSigned(deviceName);
         Fingerprint = CertificateFingerprint.Compute(_certificate.RawData);
         ConnectionNumber = RandomNumberGenerator.GetInt32(0, 100_000_000).ToString("D8");
+    }
+
+    /// <summary>A self-signed certificate with its private key, usable by a TLS server on any platform.</summary>
+    public static X509Certificate2 SelfSigned(string name)
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var request = new CertificateRequest("CN=" + name, key, HashAlgorithmName.SHA256);
+        using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        return X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null);
     }
 
     public string DeviceId { get; } = Guid.NewGuid().ToString("D");

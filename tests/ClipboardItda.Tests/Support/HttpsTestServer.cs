@@ -18,7 +18,7 @@ public sealed class HttpsTestServer : IAsyncDisposable
 
     public HttpsTestServer()
     {
-        Certificate = TestNetwork.SelfSigned("update-feed");
+        Certificate = ClipboardItda.Stubs.PhoneStandIn.SelfSigned("update-feed");
         _listener.Start();
         _loop = AcceptAsync();
     }
