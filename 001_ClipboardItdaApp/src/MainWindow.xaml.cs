@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -145,7 +146,7 @@ public partial class MainWindow : Window
                 ? Strings.Instance.Format("요금제: {0}, 컴퓨터 {1}/{2}", plan.Tier, plan.ApprovedComputers, plan.ComputerLimit)
                 : Strings.Instance["요금제를 알 수 없습니다."];
         }
-        catch (Exception failure) when (failure is BridgeException or TransportFailure)
+        catch (Exception failure) when (failure is BridgeException or TransportFailure || ClipboardFailed(failure))
         {
             _link.Text = Failure(failure);
             _watch.Interval = _engine.Watchdog.NextDelay();
@@ -236,6 +237,13 @@ public partial class MainWindow : Window
         _ => failure.GetType().Name,
     }, Strings.Instance[failure.Message]);
 
+    /// <summary>
+    /// The Windows clipboard's failures (held by another program, a write refused) and the image
+    /// codec's, with what the WPF decoder throws through it: shown, never thrown into the dispatcher.
+    /// </summary>
+    private static bool ClipboardFailed(Exception failure)
+        => failure is ExternalException or InvalidDataException or NotSupportedException or FileFormatException or OverflowException;
+
     private void Section(string key, params UIElement[] children)
     {
         var panel = new StackPanel();
@@ -263,7 +271,7 @@ public partial class MainWindow : Window
         {
             button.IsEnabled = false;
             try { await job(); }
-            catch (Exception failure) when (failure is BridgeException or TransportFailure or PairingProtocolException or IOException or UnauthorizedAccessException)
+            catch (Exception failure) when (failure is BridgeException or TransportFailure or PairingProtocolException or IOException or UnauthorizedAccessException || ClipboardFailed(failure))
             {
                 MessageBox.Show(this, Failure(failure), Title, MessageBoxButton.OK, MessageBoxImage.Warning);
             }

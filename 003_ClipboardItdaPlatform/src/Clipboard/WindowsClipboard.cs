@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using ClipboardItda.Core.Model;
@@ -151,8 +152,8 @@ public sealed class WindowsClipboard : IDisposable
     }
 
     /// <summary>
-    /// The clipboard's image as PNG: the registered PNG format as it is, else CF_DIBV5 or CF_DIB
-    /// converted to PNG. Null when the clipboard holds none of these.
+    /// The clipboard's image as PNG: the registered PNG format up to the end of its IEND chunk,
+    /// else CF_DIBV5 or CF_DIB converted to PNG. Null when the clipboard holds none of these.
     /// </summary>
     public byte[]? ReadImagePng() =>
         WithClipboard(_ =>
@@ -160,7 +161,7 @@ public sealed class WindowsClipboard : IDisposable
             // PNG is tried first because it keeps transparency, which a DIB often loses.
             byte[]? png = ReadFormat(PngFormat);
             if (png is not null)
-                return png;
+                return ThroughEndChunk(png);
 
             // CF_DIBV5 is preferred because it can carry an alpha mask.
             byte[]? dib = ReadFormat(CfDibV5) ?? ReadFormat(CfDib);
@@ -201,7 +202,8 @@ public sealed class WindowsClipboard : IDisposable
             return null;
         try
         {
-            // GlobalSize can round up, so the array may hold trailing bytes past the payload.
+            // GlobalSize can round up, so the array may hold trailing bytes past the payload;
+            // ReadImagePng cuts a PNG at the end of its IEND chunk.
             byte[] bytes = new byte[length];
             Marshal.Copy(pointer, bytes, 0, bytes.Length);
             return bytes;
@@ -210,6 +212,23 @@ public sealed class WindowsClipboard : IDisposable
         {
             GlobalUnlock(handle);
         }
+    }
+
+    /// <summary>
+    /// The PNG up to the end of its IEND chunk (its length, the "IEND" type and the 4-byte CRC),
+    /// walking the chunks from the signature. Bytes with no IEND chunk are returned as they are.
+    /// </summary>
+    private static byte[] ThroughEndChunk(byte[] png)
+    {
+        for (long offset = 8; offset + 12 <= png.Length;)
+        {
+            long end = offset + 12 + BinaryPrimitives.ReadUInt32BigEndian(png.AsSpan((int)offset));
+            if (png.AsSpan((int)offset + 4, 4).SequenceEqual("IEND"u8))
+                return end <= png.Length ? png[..(int)end] : png;
+            offset = end;
+        }
+
+        return png;
     }
 
     private static void PublishFormat(uint format, byte[] bytes)
