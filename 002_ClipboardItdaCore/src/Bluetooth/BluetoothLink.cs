@@ -176,9 +176,11 @@ public sealed class BluetoothLink : IClipboardLink, IAsyncDisposable
         Connection? connection;
         lock (_lock)
         {
-            _exchange?.Cancel();
+            // The connection is let go before the cancel, whose callbacks may run the exchange's
+            // catch at once: that catch must already see the exchange as interrupted.
             connection = _connection;
             _connection = null;
+            _exchange?.Cancel();
         }
 
         if (connection is null)
