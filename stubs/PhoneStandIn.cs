@@ -75,6 +75,8 @@ public sealed class PhoneStandIn : IAsyncDisposable
     public Dictionary<string, byte[]> SavedFiles { get; } = new(StringComparer.Ordinal);
     public List<(string Id, string Name, byte[] Bytes)> OfferedFiles { get; } = [];
     public bool HasClip { get { lock (_lock) return _clip is not null; } }
+    /// <summary>Raised with each request's kind once it is read, before it is answered: its operator may stop the phone there.</summary>
+    public event Action<string>? RequestRead;
 
     /// <summary>The phone's operator approves the pairing on the phone.</summary>
     public void Approve() { lock (_lock) PhoneApproved = true; }
@@ -177,6 +179,7 @@ public sealed class PhoneStandIn : IAsyncDisposable
                 await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = _certificate }, timeout.Token);
                 var request = await TransportFraming.ReadAsync(tls, timeout.Token);
                 lock (_lock) Requests++;
+                RequestRead?.Invoke(Text(request, "kind") ?? "");
                 await AnswerAsync(tls, request, timeout.Token);
             }
         }

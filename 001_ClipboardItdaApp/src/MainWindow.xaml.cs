@@ -54,7 +54,7 @@ public partial class MainWindow : Window
         Sections.Children.Add(_reminder);
         Section("휴대폰 연결",
             Button("휴대폰 찾기", FindPhonesAsync), _phones, Text(Line(), "연결 번호"), _number,
-            Button("연결", JoinAsync), Button("승인", ApproveAsync), _pairing);
+            Button("연결", JoinAsync), Button("승인", ApproveAsync), Button("계속 확인", KeepCheckingAsync), _pairing);
         Section("클립보드", _remaining, Button("보내기", SendAsync), Button("받기", ReceiveAsync), _clipboard);
         Section("연결 상태", _link, _plan);
         Section("주소 확인", Text(Line(), "주소"), _address, Button("확인", CheckAddressAsync), _addressResult);
@@ -103,7 +103,14 @@ public partial class MainWindow : Window
     {
         var binding = await _engine.ApproveAsync();
         _pairing.Text = Strings.Instance.Format("휴대폰에서 승인을 기다리는 중… 비교 코드: {0}", binding.Comparison);
-        var device = await _engine.WaitForApprovalAsync(binding);
+        ShowPairing(await _engine.WaitForApprovalAsync(binding));
+    }
+
+    private async Task KeepCheckingAsync() => ShowPairing(await _engine.KeepCheckingAsync());
+
+    /// <summary>The paired phone, or why polling halted.</summary>
+    private void ShowPairing(PairedDevice? device)
+    {
         _pairing.Text = device is not null
             ? Strings.Instance.Format("연결되었습니다: {0}", device.PhoneName)
             : _engine.Progress.Halt is { } halt ? halt.AlreadyLocalized ? halt.Reason : Strings.Instance[halt.Reason] : string.Empty;

@@ -29,6 +29,7 @@ public sealed class ClipboardEngine : IAsyncDisposable
     private static readonly TimeSpan BrowseWindow = TimeSpan.FromSeconds(3);
     private readonly string _settingsPath;
     private readonly ILocalClipboard _clipboard;
+    private readonly IPairingStore _store;
     private readonly IPhoneDiscovery _discovery;
     private readonly IBluetoothCentral _central;
     private readonly TimeProvider _time;
@@ -52,6 +53,7 @@ public sealed class ClipboardEngine : IAsyncDisposable
     {
         _settingsPath = settingsPath;
         _clipboard = clipboard;
+        _store = store;
         _discovery = discovery;
         _central = central;
         _time = time ?? TimeProvider.System;
@@ -101,13 +103,19 @@ public sealed class ClipboardEngine : IAsyncDisposable
     public Task<IReadOnlyList<AdvertisedPhone>> FindPhonesAsync(CancellationToken cancellationToken = default)
         => _discovery.BrowseAsync(BrowseWindow, cancellationToken);
 
-    /// <summary>Joins the chosen phone with the typed number; the binding's Comparison is what the user compares.</summary>
+    /// <summary>
+    /// Joins the chosen phone with the typed number; the binding's Comparison is what the user
+    /// compares. A stored attempt for the same phone and number whose join got no answer is resent.
+    /// </summary>
     public Task<PairingBinding> JoinAsync(AdvertisedPhone phone, string connectionNumber, bool replaceExisting = false, CancellationToken cancellationToken = default)
     {
         if (phone.ConflictingFingerprints || phone.Fingerprint is null || phone.Endpoints.Count == 0)
             throw new PairingProtocolException(PairingError.InvalidResponse, "That phone does not advertise one pairing fingerprint.");
-        var endpoint = phone.Endpoints[0];
-        return _pairing.JoinAsync(connectionNumber, new TransportEndpoint(endpoint.Host, endpoint.Port, phone.Fingerprint), replaceExisting, cancellationToken);
+        var endpoint = new TransportEndpoint(phone.Endpoints[0].Host, phone.Endpoints[0].Port, phone.Fingerprint);
+        if (_store.LoadAttempt() is { BindingId: null } unanswered && unanswered.Endpoint == endpoint
+            && unanswered.ConnectionNumber == new string(connectionNumber.Where(char.IsAsciiDigit).ToArray()))
+            return _pairing.ResumeJoinAsync(cancellationToken);
+        return _pairing.JoinAsync(connectionNumber, endpoint, replaceExisting, cancellationToken);
     }
 
     public Task<PairingBinding> ApproveAsync(CancellationToken cancellationToken = default) => _pairing.ApproveAsync(cancellationToken);
@@ -116,10 +124,27 @@ public sealed class ClipboardEngine : IAsyncDisposable
     /// Polls the pairing status under <see cref="Progress"/> until both sides approved, then
     /// completes the pairing. Null when polling halted; <see cref="Progress"/>.Halt says why.
     /// </summary>
-    public async Task<PairedDevice?> WaitForApprovalAsync(PairingBinding binding, CancellationToken cancellationToken = default)
+    public Task<PairedDevice?> WaitForApprovalAsync(PairingBinding binding, CancellationToken cancellationToken = default)
     {
         var generation = Progress.Begin();
         Progress.SetDeadlines(binding.Window?.RequestRemainingMs, binding.Window?.SessionRemainingMs);
+        return PollAsync(generation, cancellationToken);
+    }
+
+    /// <summary>
+    /// 계속 확인: goes on polling the paused pairing in the same generation, the streaks reset, as
+    /// <see cref="WaitForApprovalAsync"/> does. Null when <see cref="PairingProgress.Resume"/>
+    /// refuses or polling halts again; <see cref="Progress"/>.Halt says why.
+    /// </summary>
+    public Task<PairedDevice?> KeepCheckingAsync(CancellationToken cancellationToken = default)
+        => Progress.Resume() ? PollAsync(Progress.Generation, cancellationToken) : Task.FromResult<PairedDevice?>(null);
+
+    /// <summary>
+    /// The status polls of one generation, then the completion step; each answer is recorded with
+    /// <see cref="PairingProgress.RecordStatus"/> or, for completion, <see cref="PairingProgress.RecordCompletion"/>.
+    /// </summary>
+    private async Task<PairedDevice?> PollAsync(long generation, CancellationToken cancellationToken)
+    {
         while (true)
         {
             if (!Progress.TryBeginPoll())
@@ -131,10 +156,12 @@ public sealed class ClipboardEngine : IAsyncDisposable
             }
 
             PairingOutcome outcome;
+            var completing = false;
             try
             {
                 var status = await _pairing.StatusAsync(cancellationToken);
-                if (status.PhoneApproved && status.ClientApproved)
+                completing = status.PhoneApproved && status.ClientApproved;
+                if (completing)
                     return await _pairing.CompleteAsync(cancellationToken);
                 outcome = PairingOutcome.Applied;
             }
@@ -156,7 +183,7 @@ public sealed class ClipboardEngine : IAsyncDisposable
                 Progress.EndPoll(generation);
             }
 
-            if (!Progress.RecordStatus(outcome))
+            if (!(completing ? Progress.RecordCompletion(outcome) : Progress.RecordStatus(outcome)))
                 return null;
         }
     }
@@ -249,7 +276,14 @@ public sealed class ClipboardEngine : IAsyncDisposable
         return await UpdateDownload.FetchAsync(package, path, _http, cancellationToken) ? path : null;
     }
 
-    public void SetTransport(ClipboardTransport transport) => Save(Settings with { Transport = transport });
+    /// <summary>Chooses the route; leaving Bluetooth closes its link.</summary>
+    public void SetTransport(ClipboardTransport transport)
+    {
+        var left = Settings.Transport;
+        Save(Settings with { Transport = transport });
+        if (left == ClipboardTransport.Bluetooth && transport != ClipboardTransport.Bluetooth)
+            _ = _router.InterruptBluetoothAsync();
+    }
 
     public void SetTheme(ThemePreference theme) => Save(Settings with { Theme = theme });
 

@@ -33,6 +33,41 @@ public class EngineTests
     }
 
     [Fact]
+    public async Task An_unanswered_join_is_resent_and_keep_checking_goes_on_after_three_failed_checks()
+    {
+        await using var rig = await EngineRig.StartAsync(paired: false);
+        void StopAtInfo(string kind)
+        {
+            if (kind == PairingKind.Info)
+                rig.Phone.Stop();
+        }
+
+        rig.Phone.RequestRead += StopAtInfo;
+        var unanswered = await Assert.ThrowsAsync<TransportFailure>(() => rig.Engine.JoinAsync(rig.Advertised, rig.Phone.ConnectionNumber));
+        var attempt = rig.Store.LoadAttempt()!;
+        rig.Phone.RequestRead -= StopAtInfo;
+        rig.Phone.Start(rig.Phone.Host, rig.Phone.Port);
+        var binding = await rig.Engine.JoinAsync(rig.Advertised, rig.Phone.ConnectionNumber);
+        var resent = rig.Store.LoadAttempt()!;
+        await rig.Engine.ApproveAsync();
+        rig.Phone.Stop();
+        var halted = await rig.Engine.WaitForApprovalAsync(binding);
+        var halt = rig.Engine.Progress.Halt;
+        rig.Phone.Start(rig.Phone.Host, rig.Phone.Port);
+        rig.Phone.Approve();
+        var device = await rig.Engine.KeepCheckingAsync();
+
+        Assert.Equal((TransportStage.TcpConnect, null), (unanswered.Stage, attempt.BindingId));
+        Assert.Equal((attempt.AttemptId, attempt.Operations, attempt.ClientNonce), (resent.AttemptId, resent.Operations, resent.ClientNonce));
+        Assert.Equal(rig.Phone.Comparison, binding.Comparison);
+        Assert.Null(halted);
+        Assert.Equal("연결 확인이 3회 실패했습니다. 계속 확인을 눌러 주세요.", halt!.Reason);
+        Assert.Equal(rig.Phone.Token, device!.Token);
+        Assert.Equal(device, rig.Store.LoadPairing());
+        Assert.Equal(1, rig.Phone.PairedComputers);
+    }
+
+    [Fact]
     public async Task The_clipboard_goes_to_the_phone_as_text_or_image()
     {
         await using var rig = await EngineRig.StartAsync();
@@ -62,33 +97,41 @@ public class EngineTests
     }
 
     [Fact]
-    public async Task A_typed_address_is_accepted_and_probed()
+    public async Task A_typed_address_is_the_paired_phone_only_where_it_answers()
     {
         await using var rig = await EngineRig.StartAsync();
+        var parts = TestNetwork.Host.Split('.');
+        var neighbour = string.Join('.', parts[..3].Append(((int.Parse(parts[3]) + 1) % 250).ToString()));
 
         Assert.Equal(new AddressCheck(ManualEntryError.None, true), await rig.Engine.CheckAddressAsync($"{rig.Phone.Host}:{rig.Phone.Port}"));
+        Assert.Equal(new AddressCheck(ManualEntryError.None, false), await rig.Engine.CheckAddressAsync(neighbour));
     }
 
     [Fact]
-    public async Task Phone_files_are_listed_received_declined_and_sent()
+    public async Task Phone_files_are_listed_received_under_a_new_name_declined_and_sent()
     {
         await using var rig = await EngineRig.StartAsync();
-        var wanted = rig.Phone.OfferFile("report.pdf", [1, 2, 3, 4]);
+        var bytes = System.Security.Cryptography.RandomNumberGenerator.GetBytes(300_000);
+        var wanted = rig.Phone.OfferFile("report.pdf", bytes);
         var unwanted = rig.Phone.OfferFile("big.iso", [5]);
+        File.WriteAllText(Path.Combine(rig.Folder, "report.pdf"), "already here");
         var source = Path.Combine(rig.Folder, "to-phone.txt");
         File.WriteAllText(source, "hello phone");
 
-        Assert.Equal(2, (await rig.Engine.FileOffersAsync())!.Count);
-        Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes((await rig.Engine.ReceiveFileAsync(wanted, rig.Folder))!.Path));
+        Assert.Equal(["report.pdf", "big.iso"], (await rig.Engine.FileOffersAsync())!.Select(offer => offer.Name));
+        var received = await rig.Engine.ReceiveFileAsync(wanted, rig.Folder);
         await rig.Engine.DeclineFileAsync(unwanted);
-        Assert.Equal("to-phone.txt", (await rig.Engine.SendFileAsync(source)).Name);
+        Assert.Equal(new FileSent("to-phone.txt", 11), await rig.Engine.SendFileAsync(source));
 
+        Assert.Equal(Path.Combine(rig.Folder, "report (2).pdf"), received!.Path);
+        Assert.True(received.Acknowledged);
+        Assert.Equal(bytes, File.ReadAllBytes(received.Path));
         Assert.Empty(rig.Phone.OfferedFiles);
         Assert.Equal("hello phone"u8.ToArray(), rig.Phone.SavedFiles["to-phone.txt"]);
     }
 
     [Fact]
-    public async Task Choosing_Bluetooth_moves_the_next_send_there_and_its_refusal_is_not_retried_over_LAN()
+    public async Task Choosing_Bluetooth_moves_the_next_send_there_its_refusal_is_not_retried_over_LAN_and_leaving_it_closes_the_link()
     {
         await using var rig = await EngineRig.StartAsync();
 
@@ -99,8 +142,13 @@ public class EngineTests
         rig.Bluetooth.Availability = BleCentralAvailability.Supported;
         rig.Clipboard.WriteText("over the air");
         Assert.Equal(SendDisposition.Written, await rig.Engine.SendClipboardAsync());
+        rig.Engine.SetTransport(ClipboardTransport.Lan);
+        rig.Engine.SetTransport(ClipboardTransport.Bluetooth);
+        rig.Clipboard.WriteText("on a new link");
+        Assert.Equal(SendDisposition.Written, await rig.Engine.SendClipboardAsync());
 
-        Assert.Equal(["over the air"], rig.Bluetooth.ReceivedTexts);
+        Assert.Equal(["over the air", "on a new link"], rig.Bluetooth.ReceivedTexts);
+        Assert.Equal(2, rig.Bluetooth.Connections);
         Assert.Equal(("BLUETOOTH_POWERED_OFF", TransportDelivery.NotSent), (refused.Code, refused.Delivery));
         Assert.Empty(rig.Phone.ReceivedTexts);
         Assert.Equal(ClipboardTransport.Bluetooth, EngineSettings.Load(Path.Combine(rig.Folder, "settings.json")).Transport);
@@ -120,7 +168,7 @@ public class EngineTests
         Assert.Equal(new LinkCheck(ClipboardTransport.Lan, true), rig.Engine.LastCheck);
         Assert.Equal("supported", rig.Phone.RecordedBleCentral);
         Assert.Equal(CapabilityOutcome.Recorded, rig.Engine.Capabilities);
-        Assert.Equal(new PhonePlan("free", 1, 1), rig.Engine.Plan!.Plan);
+        Assert.Equal(new PhonePlanAnswer(PhonePlanStatus.Reported, new PhonePlan("free", 1, 1)), rig.Engine.Plan);
     }
 
     [Fact]

@@ -50,19 +50,6 @@ public class LanRouteTests
     }
 
     [Fact]
-    public async Task Sending_text_and_an_image_leaves_the_same_on_the_phone()
-    {
-        await using var paired = await PairedPhone.StartAsync();
-        var png = ClipboardRulesTests.Png(4, 4, 3000);
-
-        Assert.Equal(SendDisposition.Written, await paired.Bridge.SendTextAsync("안녕 phone"));
-        Assert.Equal(SendDisposition.Written, await paired.Bridge.SendImageAsync(png));
-
-        Assert.Equal(["안녕 phone"], paired.Phone.ReceivedTexts);
-        Assert.Equal(png, Assert.Single(paired.Phone.ReceivedImages));
-    }
-
-    [Fact]
     public async Task Pulling_writes_the_clip_before_the_phone_is_acknowledged_then_releases_it()
     {
         await using var paired = await PairedPhone.StartAsync();
@@ -95,62 +82,6 @@ public class LanRouteTests
         Assert.True(await paired.Bridge.CheckDeviceAsync());
         paired.Phone.Stop();
         Assert.False(await paired.Bridge.CheckDeviceAsync());
-    }
-
-    [Fact]
-    public async Task Capabilities_are_recorded_and_the_plan_is_reported()
-    {
-        await using var paired = await PairedPhone.StartAsync();
-
-        Assert.Equal(CapabilityOutcome.Recorded, await paired.Bridge.ShareCapabilitiesAsync(BleCentralAvailability.PoweredOff));
-        var plan = await paired.Bridge.AskPlanAsync();
-
-        Assert.Equal("powered_off", paired.Phone.RecordedBleCentral);
-        Assert.Equal(new PhonePlanAnswer(PhonePlanStatus.Reported, new PhonePlan("free", 1, 1)), plan);
-    }
-
-    [Fact]
-    public async Task A_typed_address_is_the_paired_phone_only_where_it_answers()
-    {
-        await using var paired = await PairedPhone.StartAsync();
-        var parts = TestNetwork.Host.Split('.');
-        var neighbour = string.Join('.', parts[..3].Append(((int.Parse(parts[3]) + 1) % 250).ToString()));
-
-        Assert.True(await paired.Bridge.IsPairedPhoneAtAsync(TestNetwork.Host));
-        Assert.False(await paired.Bridge.IsPairedPhoneAtAsync(neighbour));
-    }
-
-    [Fact]
-    public async Task Files_are_listed_received_under_a_new_name_declined_and_sent()
-    {
-        await using var paired = await PairedPhone.StartAsync();
-        var folder = Directory.CreateTempSubdirectory().FullName;
-        try
-        {
-            var bytes = System.Security.Cryptography.RandomNumberGenerator.GetBytes(300_000);
-            var wanted = paired.Phone.OfferFile("photo.jpg", bytes);
-            var unwanted = paired.Phone.OfferFile("other.bin", [1, 2, 3]);
-            File.WriteAllText(Path.Combine(folder, "photo.jpg"), "already here");
-
-            var offers = await paired.Bridge.FileOffersAsync();
-            var received = await paired.Bridge.ReceiveFileAsync(wanted, folder);
-            await paired.Bridge.DeclineFileAsync(unwanted);
-            var source = Path.Combine(folder, "notes.txt");
-            File.WriteAllText(source, "for the phone");
-            var sent = await paired.Bridge.SendFileAsync(source);
-
-            Assert.Equal(["photo.jpg", "other.bin"], offers!.Select(offer => offer.Name));
-            Assert.Equal(Path.Combine(folder, "photo (2).jpg"), received!.Path);
-            Assert.True(received.Acknowledged);
-            Assert.Equal(bytes, File.ReadAllBytes(received.Path));
-            Assert.Empty(paired.Phone.OfferedFiles);
-            Assert.Equal(new FileSent("notes.txt", 13), sent);
-            Assert.Equal("for the phone"u8.ToArray(), paired.Phone.SavedFiles["notes.txt"]);
-        }
-        finally
-        {
-            Directory.Delete(folder, true);
-        }
     }
 
     [Fact]
