@@ -113,7 +113,7 @@ public sealed class ClipboardEngine : IAsyncDisposable
             throw new PairingProtocolException(PairingError.InvalidResponse, "That phone does not advertise one pairing fingerprint.");
         var endpoint = new TransportEndpoint(phone.Endpoints[0].Host, phone.Endpoints[0].Port, phone.Fingerprint);
         if (_store.LoadAttempt() is { BindingId: null } unanswered && unanswered.Endpoint == endpoint
-            && unanswered.ConnectionNumber == new string(connectionNumber.Where(char.IsAsciiDigit).ToArray()))
+            && unanswered.ConnectionNumber == PairingEngine.ConnectionDigits(connectionNumber))
             return _pairing.ResumeJoinAsync(cancellationToken);
         return _pairing.JoinAsync(connectionNumber, endpoint, replaceExisting, cancellationToken);
     }

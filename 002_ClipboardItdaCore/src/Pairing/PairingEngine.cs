@@ -41,9 +41,7 @@ public sealed class PairingEngine
     /// </remarks>
     public async Task<PairingBinding> JoinAsync(string connectionNumber, TransportEndpoint endpoint, bool replaceExisting = false, CancellationToken cancellationToken = default)
     {
-        // Non-digits such as spaces or dashes are dropped before the length check, so "1234 5678"
-        // is accepted.
-        var number = new string((connectionNumber ?? string.Empty).Where(char.IsAsciiDigit).ToArray());
+        var number = ConnectionDigits(connectionNumber);
         if (number.Length != 8)
         {
             throw new PairingProtocolException("PAIRING_INVALID_NUMBER", "The connection number must be eight digits.");
@@ -99,6 +97,12 @@ public sealed class PairingEngine
         _store.SaveAttempt(attempt);
         return await SendJoinAsync(attempt, cancellationToken);
     }
+
+    /// <summary>The typed connection number as JoinAsync keeps it.</summary>
+    public static string ConnectionDigits(string? connectionNumber) =>
+        // Non-digits such as spaces or dashes are dropped before the length check, so "1234 5678"
+        // is accepted.
+        new((connectionNumber ?? string.Empty).Where(char.IsAsciiDigit).ToArray());
 
     /// <summary>Continue an attempt that stopped before it had an answer.</summary>
     public async Task<PairingBinding> ResumeJoinAsync(CancellationToken cancellationToken = default) =>
