@@ -90,7 +90,7 @@ public sealed class ClipboardBridge : ILanClipboardLink
             ["request_id"] = requestId
         };
 
-        var reply = await ExchangeWithRecoveryAsync(device, pull, ProtocolContract.ExchangeTimeout, cancellationToken);
+        var reply = await ExchangeWithRecoveryAsync(device, pull, ProtocolContract.ExchangeTimeout, cancellationToken, moved => device = moved);
         var pulled = ReadPullReply(reply, requestId);
         if (!pulled.HasText)
         {
@@ -199,7 +199,7 @@ public sealed class ClipboardBridge : ILanClipboardLink
         };
 
         // The download is capped at 8388608 bytes (8 MiB) for the body that follows the reply.
-        var exchange = await DownloadWithRecoveryAsync(device, pull, ProtocolContract.BinaryTransferTimeout, cancellationToken);
+        var exchange = await DownloadWithRecoveryAsync(device, pull, ProtocolContract.BinaryTransferTimeout, cancellationToken, moved => device = moved);
         var pulled = ReadClipboardPullReply(exchange, requestId);
         // A pulled text reply with no text can only come from ReadPullReply's empty path; in that
         // case NothingWaiting is returned here rather than Empty.
@@ -559,7 +559,8 @@ public sealed class ClipboardBridge : ILanClipboardLink
         PairedDevice device,
         JsonObject request,
         TimeSpan timeout,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        Action<PairedDevice>? answeredAt = null)
     {
         try
         {
@@ -576,6 +577,9 @@ public sealed class ClipboardBridge : ILanClipboardLink
             }
 
             // The second attempt is not wrapped, so at most one rediscovery happens per request.
+            // The caller learns the rediscovered address, so a step that follows this request
+            // (an acknowledgement) goes there too.
+            answeredAt?.Invoke(moved);
             return await _transport.ExchangeAsync(moved.Endpoint, request, timeout, cancellationToken);
         }
     }
@@ -607,7 +611,8 @@ public sealed class ClipboardBridge : ILanClipboardLink
         PairedDevice device,
         JsonObject request,
         TimeSpan timeout,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        Action<PairedDevice>? answeredAt = null)
     {
         try
         {
@@ -621,6 +626,7 @@ public sealed class ClipboardBridge : ILanClipboardLink
                 throw;
             }
 
+            answeredAt?.Invoke(moved);
             return await _transport.DownloadAsync(moved.Endpoint, request, 8388608, timeout, cancellationToken);
         }
     }

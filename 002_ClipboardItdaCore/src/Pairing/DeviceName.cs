@@ -32,9 +32,9 @@ public static class DeviceName
 
         while (Encoding.UTF8.GetByteCount(candidate) > MaxBytes)
         {
-            // This drops one UTF-16 unit at a time and re-trims, so a cut never leaves trailing
-            // whitespace.
-            candidate = candidate[..^1].Trim();
+            // This drops one character at a time (both halves of a surrogate pair) and re-trims,
+            // so a cut never leaves trailing whitespace or half a pair.
+            candidate = candidate[..^(candidate.Length > 1 && char.IsSurrogatePair(candidate[^2], candidate[^1]) ? 2 : 1)].Trim();
             if (candidate.Length == 0)
             {
                 return fallback;

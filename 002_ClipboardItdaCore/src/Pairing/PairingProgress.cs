@@ -395,8 +395,8 @@ public sealed class PairingProgress
         _halt = new PairingHalt(reason, alreadyLocalized);
     }
 
-    /// Continues after a pause (for example a failed store) with the budget reset. Refuses if
-    /// both deadlines have gone, the poll budget is spent, or completion checks hit their cap.
+    /// Continues after a pause (for example a failed store) with the streaks reset. Refuses if
+    /// both deadlines have gone or the poll budget is spent.
     public bool Resume()
     {
         lock (_lock)
@@ -411,15 +411,15 @@ public sealed class PairingProgress
                 return false;
             }
 
-            // Resume resets the status and rate-limit streaks but never _pollCount or
-            // _completionFailures. Only Begin clears those, so reaching either cap ends this
-            // generation.
-            if (_pollCount >= MaxPolls || _completionFailures >= MaxTransientFailures)
+            // Resume resets the status, completion and rate-limit streaks but never _pollCount.
+            // Only Begin clears that, so reaching the poll cap ends this generation.
+            if (_pollCount >= MaxPolls)
             {
                 return false;
             }
 
             _statusFailures = 0;
+            _completionFailures = 0;
             _rateLimits = 0;
             _spacing = MinimumPollInterval;
             // The first poll after resuming waits a full minimum interval instead of firing

@@ -58,7 +58,9 @@ namespace ClipboardItda.Core.Support
                 }
 
                 // Reached only after size and hash both match, so path is replaced only by a
-                // verified file.
+                // verified file. The part file is closed first: an open exclusive file cannot be
+                // moved on Windows.
+                await file.DisposeAsync();
                 File.Move(partial, path, overwrite: true);
                 return true;
             }

@@ -93,7 +93,7 @@ public static class UpdateFeed
         // on the same host as the feed (case-insensitive), carry a 64-hex-digit SHA-256 and a size
         // in 1..512 MiB.
         if (feed is null || manifest.Downloads is null ||
-            !manifest.Downloads.TryGetValue(runtime, out var download) ||
+            !manifest.Downloads.TryGetValue(runtime, out var download) || download is null ||
             !Uri.TryCreate(download.Url, UriKind.Absolute, out var address) || !IsAcceptable(address) ||
             !string.Equals(address.Host, feed.Host, StringComparison.OrdinalIgnoreCase) ||
             download.Sha256 is not { Length: 64 } digest || !digest.All(char.IsAsciiHexDigit) ||

@@ -140,15 +140,19 @@ public sealed class MdnsPhoneDiscovery : IPhoneDiscovery
             /// </summary>
             public void Apply(TXTRecord txt)
             {
-                foreach (var item in txt.Strings)
+                // Answers arrive on several socket threads; the map is written under its lock.
+                lock (_txt)
                 {
-                    var equals = item.IndexOf('=', StringComparison.Ordinal);
-                    // An item with no '=' or a leading '=' is stored whole as a key with an empty
-                    // value, e.g. "flag" gives flag="" and "=x" gives "=x"="".
-                    if (equals <= 0)
-                        _txt[item] = string.Empty;
-                    else
-                        _txt[item[..equals]] = item[(equals + 1)..];
+                    foreach (var item in txt.Strings)
+                    {
+                        var equals = item.IndexOf('=', StringComparison.Ordinal);
+                        // An item with no '=' or a leading '=' is stored whole as a key with an empty
+                        // value, e.g. "flag" gives flag="" and "=x" gives "=x"="".
+                        if (equals <= 0)
+                            _txt[item] = string.Empty;
+                        else
+                            _txt[item[..equals]] = item[(equals + 1)..];
+                    }
                 }
             }
         }
@@ -169,9 +173,11 @@ public sealed class MdnsPhoneDiscovery : IPhoneDiscovery
                         break;
                     case ARecord a:
                         // Addresses are appended, not replaced, so repeated answers create
-                        // duplicates; All removes them with Distinct.
-                        _addressesByHost.GetOrAdd(a.Name.ToString(), _ => new List<string>())
-                            .Add(a.Address.ToString());
+                        // duplicates; All removes them with Distinct. Each list is written under
+                        // its own lock, as answers arrive on several socket threads.
+                        var addresses = _addressesByHost.GetOrAdd(a.Name.ToString(), _ => new List<string>());
+                        lock (addresses)
+                            addresses.Add(a.Address.ToString());
                         break;
                 }
             }

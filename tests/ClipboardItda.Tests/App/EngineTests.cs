@@ -55,6 +55,16 @@ public class EngineTests
         var halt = rig.Engine.Progress.Halt;
         rig.Phone.Start(rig.Phone.Host, rig.Phone.Port);
         rig.Phone.Approve();
+        void DropCredentials(string kind)
+        {
+            if (kind == PairingKind.Credentials)
+                throw new IOException("The phone hung up before answering.");
+        }
+
+        rig.Phone.RequestRead += DropCredentials;
+        var unstored = await rig.Engine.KeepCheckingAsync();
+        var storeHalt = rig.Engine.Progress.Halt;
+        rig.Phone.RequestRead -= DropCredentials;
         var device = await rig.Engine.KeepCheckingAsync();
 
         Assert.Equal((TransportStage.TcpConnect, null), (unanswered.Stage, attempt.BindingId));
@@ -62,6 +72,8 @@ public class EngineTests
         Assert.Equal(rig.Phone.Comparison, binding.Comparison);
         Assert.Null(halted);
         Assert.Equal("연결 확인이 3회 실패했습니다. 계속 확인을 눌러 주세요.", halt!.Reason);
+        Assert.Null(unstored);
+        Assert.Equal("설정 확인이 3회 실패했습니다. 저장된 내용은 그대로 있습니다. 계속 확인을 눌러 주세요.", storeHalt!.Reason);
         Assert.Equal(rig.Phone.Token, device!.Token);
         Assert.Equal(device, rig.Store.LoadPairing());
         Assert.Equal(1, rig.Phone.PairedComputers);

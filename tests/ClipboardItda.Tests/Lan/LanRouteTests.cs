@@ -89,16 +89,31 @@ public class LanRouteTests
     {
         await using var paired = await PairedPhone.StartAsync();
         var oldPort = paired.Phone.Port;
-        paired.Phone.Stop();
-        paired.Phone.Start(TestNetwork.Host);
         var announced = new List<PairedDevice>();
         var bridge = new ClipboardBridge(paired.Transport, paired.Store, new MdnsPhoneDiscovery(), announced.Add);
+        void Move()
+        {
+            paired.Phone.Stop();
+            paired.Phone.Start(TestNetwork.Host);
+        }
+
+        // A pull answered at the new address is acknowledged there too, so the phone lets the clip go.
+        Move();
+        paired.Phone.OfferText("pulled after the move");
+        var pulled = await bridge.ReceiveClipboardAsync((_, _) => Task.CompletedTask, (_, _) => Task.CompletedTask);
+        Move();
+        paired.Phone.OfferText("pulled as text after the move");
+        var pulledText = await bridge.ReceiveTextAsync((_, _) => Task.CompletedTask);
+        Move();
 
         Assert.Equal(SendDisposition.Written, await bridge.SendTextAsync("after the move"));
 
+        Assert.Equal(("clipboard_written", "clipboard_written"), (pulled.Status, pulledText.Status));
+        Assert.False(paired.Phone.HasClip);
         Assert.NotEqual(oldPort, paired.Phone.Port);
         Assert.Equal(paired.Phone.Port, paired.Store.LoadPairing()!.Port);
-        Assert.Equal(paired.Phone.Port, Assert.Single(announced).Port);
+        Assert.Equal(paired.Phone.Port, announced[^1].Port);
+        Assert.Equal(3, announced.Count);
         Assert.Equal(["after the move"], paired.Phone.ReceivedTexts);
     }
 
